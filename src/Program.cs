@@ -177,7 +177,7 @@ namespace RIF2HTML
                     System.IO.File.WriteAllText(strOf, sb.ToString());
 
                     if (open)
-                        System.Diagnostics.Process.Start(strOf);
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(strOf) { UseShellExecute = true });
 
                     Console.WriteLine("Stats (success/error):" + h.requirementSuccessCount + "/" + h.requirementErrorCount);
                 }

@@ -71,6 +71,16 @@ public class ProgramTests
     }
 
     [Fact]
+    public void OpenHandsThePageToTheBrowser()
+    {
+        Environment.SetEnvironmentVariable("BROWSER", "true");
+        var (output, exitCode) = Run("-IF=" + Sample, "-OF=" + NewFolder() + "/", "-open");
+
+        Assert.Equal(0, exitCode);
+        Assert.Contains("Stats (success/error):2/1", output);
+    }
+
+    [Fact]
     public void UnreadableDocumentsAreReported()
     {
         string folder = NewFolder();
