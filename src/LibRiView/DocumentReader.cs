@@ -65,8 +65,8 @@ namespace LibRiView
                 dt.Columns.Add("OBJECT_TYPE");
                 foreach (XElement ad in st.Elements(ns + "SPEC-ATTRIBUTES").Elements())
                 {
-                    dt.Columns.Add(refText(ad, ns + "IDENTIFIER"));
-                    dtSpecTypeValues.Rows.Add(refText(ad, ns + "IDENTIFIER"), (string)ad.Element(ns + "LONG-NAME"));
+                    DataColumn dc = dt.Columns.Add(refText(ad, ns + "IDENTIFIER"));
+                    dtSpecTypeValues.Rows.Add(dc.ColumnName, (string)ad.Element(ns + "LONG-NAME"));
                 }
                 specTypes[dt.TableName] = dt;
             }
@@ -88,6 +88,7 @@ namespace LibRiView
                     {
                         string definition = refText(av, ns + "DEFINITION");
                         XElement content = av.Element(ns + "XHTML-CONTENT");
+                        XElement values = av.Element(ns + "VALUES");
                         if (!dt.Columns.Contains(definition))
                         {
                             throw new Exception("attribute " + definition + " is not defined by " + type);
@@ -96,9 +97,9 @@ namespace LibRiView
                         {
                             row[definition] = readXhtml(content, fileName, downloadPath, extractObjects, asHtml);
                         }
-                        else if (av.Element(ns + "VALUES") != null)
+                        else if (values != null)
                         {
-                            row[definition] = text(String.Join(", ", av.Element(ns + "VALUES").Elements(ns + "ENUM-VALUE-REF")
+                            row[definition] = text(String.Join(", ", values.Elements(ns + "ENUM-VALUE-REF")
                                 .Select(r => resolveEnumerations ? enumNames[r.Value.Trim()] : r.Value.Trim())));
                         }
                         else
