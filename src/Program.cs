@@ -27,7 +27,7 @@ namespace RIF2HTML
                         strIf = s.Substring(4);
                         if (strIf.StartsWith(@".\"))
                         {
-                            strIf = strIf.Replace(@".\", Environment.CurrentDirectory + @"\");
+                            strIf = Environment.CurrentDirectory + @"\" + strIf.Substring(2);
                         }
                         continue;
                     }

@@ -93,5 +93,6 @@ public class ProgramTests
             Assert.Contains("Error processing document", output);
             Assert.Equal(1, exitCode);
         }
+        Assert.Contains(Environment.CurrentDirectory + @"\..\missing.rif", Run(@"-IF=.\..\missing.rif", "-OF=" + folder + "/").output);
     }
 }
