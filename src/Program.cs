@@ -77,7 +77,7 @@ namespace RIF2HTML
 
                 else
                 {
-                    LibRiView.DocumentReader h = new LibRiView.DocumentReader();
+                    LibRiView.DocumentReader reader = new LibRiView.DocumentReader();
 
                     string strPathDownload = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(strOf), "objects");
                     if (!System.IO.Directory.Exists(strPathDownload))
@@ -97,7 +97,7 @@ namespace RIF2HTML
                         }
                     }
 
-                    System.Data.DataSet ds = h.readDocument(strIf, strPathDownload, true, true, true, false);
+                    System.Data.DataSet ds = reader.readDocument(strIf, strPathDownload, true, true, true, false);
 
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
@@ -106,7 +106,7 @@ namespace RIF2HTML
 
                     if (ds == null)
                     {
-                        Console.WriteLine("Error processing document\n" + h.getTransactionDetails());
+                        Console.WriteLine("Error processing document\n" + reader.getTransactionDetails());
                         Environment.ExitCode = 1;
                         return;
                     }
@@ -179,7 +179,7 @@ namespace RIF2HTML
                     if (open)
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(strOf) { UseShellExecute = true });
 
-                    Console.WriteLine("Stats (success/error):" + h.requirementSuccessCount + "/" + h.requirementErrorCount);
+                    Console.WriteLine("Stats (success/error):" + reader.requirementSuccessCount + "/" + reader.requirementErrorCount);
                 }
 
             }
