@@ -133,7 +133,7 @@ namespace RIF2HTML
                         int colcnt = 0;
                         foreach (System.Data.DataColumn dc in ds.Tables[tablename].Columns)
                         {
-                            if (!dc.ColumnName.ToString().ToUpper().EndsWith("_IDENTIFIER") && !dc.ColumnName.ToString().ToUpper().EndsWith("_TYPE"))
+                            if (!dc.ColumnName.ToUpper().EndsWith("_IDENTIFIER") && !dc.ColumnName.ToUpper().EndsWith("_TYPE"))
                             {
                                 colcnt++;
                                 templist.Add(dc.ColumnName);
