@@ -127,7 +127,7 @@ namespace RIF2HTML
                     {
                         string tablename = dr["TableName"].ToString();
 
-                        System.Collections.ArrayList templist = new System.Collections.ArrayList();
+                        System.Collections.ArrayList columnlist = new System.Collections.ArrayList();
                         System.Collections.ArrayList headerlist = new System.Collections.ArrayList();
 
                         int colcnt = 0;
@@ -136,7 +136,7 @@ namespace RIF2HTML
                             if (!dc.ColumnName.ToUpper().EndsWith("_IDENTIFIER") && !dc.ColumnName.ToUpper().EndsWith("_TYPE"))
                             {
                                 colcnt++;
-                                templist.Add(dc.ColumnName);
+                                columnlist.Add(dc.ColumnName);
                                 System.Data.DataRow[] darow = ds.Tables["dtSpecTypeValues"].Select("attribIdentifier = '" + dc.ColumnName.Replace("'", "''") + "'");
                                 if ( darow.Length > 0 )
                                 {
@@ -160,7 +160,7 @@ namespace RIF2HTML
                         foreach (System.Data.DataRow r in ds.Tables[tablename].Rows)
                         {
                             sb.Append("<tr>");
-                            foreach (string s in templist)
+                            foreach (string s in columnlist)
                             {
                                 sb.Append("<td>" + ((r[s].ToString().Length > 0) ? r[s].ToString() : "&nbsp;" ) + "</td>");
                             }
